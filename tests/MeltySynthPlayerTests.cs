@@ -1,0 +1,77 @@
+using Godot;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+public unsafe class MeltySynthPlayerTests
+{
+    [Fact]
+    public void NoteOnSoundsAndNoteOffFallsSilent()
+    {
+        var game = new Game();
+        game.Player.NoteOn(0, 60, 100);
+        game.Wait(1);
+        Assert.True(game.Peak(0.5) > 0.01f);
+        game.Player.NoteOff(0, 60);
+        game.Wait(3);
+        Assert.True(game.Peak(0.5) < 0.0001f);
+    }
+
+    [Fact]
+    public void MissingSoundFontOrGeneratorLeavesThePlayerSilent()
+    {
+        foreach (var game in new[] { new Game("res://missing.sf2"), new Game(generator: false) })
+        {
+            game.Player.NoteOn(0, 60, 100);
+            game.Wait(1);
+            Assert.Equal(0f, game.Peak(1));
+        }
+    }
+
+    [Fact]
+    public void ProgramChangeChangesTheSoundOfTheSameNote()
+    {
+        float[] Play(int? program)
+        {
+            var game = new Game();
+            if (program.HasValue) game.Player.ProgramChange(0, program.Value);
+            game.Player.NoteOn(0, 60, 100);
+            game.Wait(0.5);
+            return game.Audio.PlayedFrames.Select(frame => frame.X).ToArray();
+        }
+
+        Assert.Equal(Play(null), Play(null));
+        Assert.NotEqual(Play(null), Play(40));
+    }
+
+    [Fact]
+    public void ChangeSoundFontSwapsTheBankButNotForAMissingFile()
+    {
+        var game = new Game();
+        game.Player.ChangeSoundFont("/usr/share/sounds/sf2/default-GM.sf2");
+        Assert.Equal("/usr/share/sounds/sf2/default-GM.sf2", game.Player.SoundFontPath);
+        game.Player.NoteOn(0, 60, 100);
+        game.Wait(1);
+        Assert.True(game.Peak(0.5) > 0.01f);
+
+        game.Player.ChangeSoundFont("res://missing.sf2");
+        Assert.Equal("/usr/share/sounds/sf2/default-GM.sf2", game.Player.SoundFontPath);
+    }
+
+    [Fact]
+    public void ConnectionChangesAtOnceAndIsSignalledAfterTheFrame()
+    {
+        delegate* unmanaged<int, void> connectionChanged = &IosMidiNativeBridge.OnMidiConnectionChanged;
+        var game = new Game();
+        var heard = new List<bool>();
+        game.Connection.Connect(check_midi_connection.SignalName.MidiConnectionChanged, Callable.From<bool>(heard.Add));
+        foreach (bool connected in new[] { true, false })
+        {
+            connectionChanged(connected ? 1 : 0);
+            Assert.Equal(connected, check_midi_connection.IsConnected());
+            Assert.DoesNotContain(connected, heard);
+            game.Wait(1.0 / 60);
+            Assert.Equal(connected, heard.Last());
+        }
+    }
+}
