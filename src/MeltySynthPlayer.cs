@@ -184,12 +184,9 @@ public partial class MeltySynthPlayer : Node2D
                 MidiFilePath = customMidiPath;
             }
             
-            // Globalize the path so System.IO can load it
             string globalPath = ProjectSettings.GlobalizePath(MidiFilePath);
 
-            // System.IO is used here, so a path inside a packed export may fail this check even
-            // though FileAccess could read it.
-            if (!System.IO.File.Exists(globalPath)) 
+            if (!FileAccess.FileExists(MidiFilePath)) 
             {
                 GD.PrintErr("[MeltySynth] MIDI file not found at: " + globalPath);
                 return;
@@ -199,7 +196,8 @@ public partial class MeltySynthPlayer : Node2D
             {
                 // The file is parsed inside the lock; a parse failure still leaves the playing
                 // flag unchanged.
-                var midiFile = new MidiFile(globalPath);
+                using var midiFileAccess = FileAccess.Open(MidiFilePath, FileAccess.ModeFlags.Read);
+                var midiFile = new MidiFile(new System.IO.MemoryStream(midiFileAccess.GetBuffer((long)midiFileAccess.GetLength())));
 
                 _sequencer?.Play(midiFile, false);
                 _isMidiPlaying = true;

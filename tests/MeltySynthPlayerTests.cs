@@ -45,7 +45,7 @@ public unsafe class MeltySynthPlayerTests
     }
 
     [Fact]
-    public void ChangeSoundFontSwapsTheBankButNotForAMissingFile()
+    public void ChangeSoundFontSwapsTheBankButNotForAMissingFileOrDuringASong()
     {
         var game = new Game();
         game.Player.ChangeSoundFont("/usr/share/sounds/sf2/default-GM.sf2");
@@ -55,7 +55,33 @@ public unsafe class MeltySynthPlayerTests
         Assert.True(game.Peak(0.5) > 0.01f);
 
         game.Player.ChangeSoundFont("res://missing.sf2");
+        game.Player.PlayMidi();
+        game.Player.ChangeSoundFont(Game.SoundFont);
         Assert.Equal("/usr/share/sounds/sf2/default-GM.sf2", game.Player.SoundFontPath);
+    }
+
+    [Fact]
+    public void PlayMidiPlaysTheDefaultSongToItsEndAndStopMidiStopsIt()
+    {
+        var game = new Game();
+        int finished = 0;
+        game.Global.Connect("midi_finished", Callable.From(() => finished++));
+        game.Player.PlayMidi();
+        game.Wait(0.5);
+        Assert.True(game.Peak(0.5) > 0.01f);
+        game.Wait(2);
+        Assert.Equal(1, finished);
+
+        game.Player.PlayMidi();
+        game.Wait(0.2);
+        game.Player.StopMidi();
+        game.Wait(2);
+        Assert.Equal(1, finished);
+        Assert.Equal(0f, game.Peak(1));
+
+        game.Player.PlayMidi("res://missing.mid");
+        game.Wait(1);
+        Assert.Equal(0f, game.Peak(0.5));
     }
 
     [Fact]
