@@ -120,6 +120,14 @@ public partial class MeltySynthPlayer : Node2D
 
     public override void _Process(double delta)
     {
+        // Drain cross-thread iOS MIDI packets and forward them to GDScript safely on the main thread
+        while (_midiQueue.TryDequeue(out var midiEvent))
+        {
+            // Draining the queue on the main thread keeps scene-tree calls off the native MIDI
+            // thread.
+            ForwardToGDScript(midiEvent.key, midiEvent.velocity, midiEvent.isNoteOn);
+        }
+
         // If any setup step failed, processing stays silent instead of throwing every frame.
         if (_playback == null || _syn == null || _sequencer == null) return;
 
@@ -163,14 +171,6 @@ public partial class MeltySynthPlayer : Node2D
             // Each frame pairs sample i of the left half with the same index of the right half.
             Vector2 frame = new Vector2(allSamples[i], allSamples[framesAvailable + i]);
             _playback.PushFrame(frame);
-        }
-        
-        // Drain cross-thread iOS MIDI packets and forward them to GDScript safely on the main thread
-        while (_midiQueue.TryDequeue(out var midiEvent))
-        {
-            // Draining the queue on the main thread keeps scene-tree calls off the native MIDI
-            // thread.
-            ForwardToGDScript(midiEvent.key, midiEvent.velocity, midiEvent.isNoteOn);
         }
     }
 

@@ -84,6 +84,22 @@ public unsafe class MeltySynthPlayerTests
         Assert.Equal(0f, game.Peak(0.5));
     }
 
+    [Theory]
+    [InlineData(Game.SoundFont)]
+    [InlineData("res://missing.sf2")]
+    public void KeysOfTheIosKeyboardReachGlobalAfterAFrame(string soundFont)
+    {
+        delegate* unmanaged<int, int, void> keyDown = &IosMidiBridgeExporter.IosDirectMidiNoteOn;
+        delegate* unmanaged<int, int, void> keyUp = &IosMidiBridgeExporter.IosDirectMidiNoteOff;
+        var game = new Game(soundFont);
+        keyDown(60, 100);
+        keyDown(62, 0);
+        keyUp(60, 64);
+        Assert.Empty(game.Global.Keys);
+        game.Wait(1.0 / 60);
+        Assert.Equal(new[] { (60, 100, true), (62, 0, false), (60, 64, false) }, game.Global.Keys);
+    }
+
     [Fact]
     public void ConnectionChangesAtOnceAndIsSignalledAfterTheFrame()
     {
