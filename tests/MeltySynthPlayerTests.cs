@@ -40,8 +40,9 @@ public unsafe class MeltySynthPlayerTests
             return game.Audio.PlayedFrames.Select(frame => frame.X).ToArray();
         }
 
-        Assert.Equal(Play(null), Play(null));
-        Assert.NotEqual(Play(null), Play(40));
+        float[] piano = Play(null);
+        Assert.Equal(piano, Play(null));
+        Assert.NotEqual(piano, Play(40));
     }
 
     [Fact]
