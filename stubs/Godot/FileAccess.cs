@@ -1,5 +1,6 @@
-// Stand-in for Godot 4.4's FileAccess, ProjectSettings.GlobalizePath and GD printing: res:// is the current
-// folder, other paths are used as they are.
+// Stand-in for Godot 4.4's FileAccess, ProjectSettings.GlobalizePath and GD printing: FileAccess finds res:// in
+// the current folder, other paths as they are. As in the exported game, where res:// lies inside the pack,
+// GlobalizePath gives no disk path for res://: it returns the path unchanged.
 using System;
 using System.IO;
 
@@ -16,11 +17,16 @@ public class FileAccess : IDisposable
 
     private FileAccess(byte[] data) => _data = data;
 
-    public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
+    public static bool FileExists(string path) => File.Exists(DiskPath(path));
 
     public static FileAccess Open(string path, ModeFlags flags)
     {
-        return FileExists(path) ? new FileAccess(File.ReadAllBytes(ProjectSettings.GlobalizePath(path))) : null;
+        return FileExists(path) ? new FileAccess(File.ReadAllBytes(DiskPath(path))) : null;
+    }
+
+    private static string DiskPath(string path)
+    {
+        return path.StartsWith("res://") ? Path.Combine(Directory.GetCurrentDirectory(), path["res://".Length..]) : path;
     }
 
     public ulong GetLength() => (ulong)_data.Length;
@@ -32,10 +38,7 @@ public class FileAccess : IDisposable
 
 public static class ProjectSettings
 {
-    public static string GlobalizePath(string path)
-    {
-        return path.StartsWith("res://") ? Path.Combine(Directory.GetCurrentDirectory(), path["res://".Length..]) : path;
-    }
+    public static string GlobalizePath(string path) => path;
 }
 
 public static class GD
