@@ -22,9 +22,6 @@ public partial class MeltySynthPlayer : Node2D
     // Sequencer for playing MeltySynth MIDI files
     private MidiFileSequencer _sequencer;
     
-    private bool _threadRunning = false;
-    private float[] _leftBuffer;
-    private float[] _rightBuffer;
     private readonly object _synthLock = new object();
     private int _sampleRate = 44100;
     private bool _isMidiPlaying = false;
